@@ -92,6 +92,9 @@ namespace DataManMoxa
                     // the thread starts.
                     Event(connectionID, deviceEvent);
 
+                    // The lost handle is closed, as the reconnect writes a new one over it.
+                    MXIO_CS.MXEIO_Disconnect(hConnection[0]);
+
                     // The thread returns right after arming the timer, so only one reconnect path
                     // runs at a time; GetObject starts a new poll thread once the layout is read
                     // again.
@@ -246,6 +249,10 @@ namespace DataManMoxa
                 connectionSensorThread.Join();
             }
 
+            // A reconnect armed by a lost link or a failed connect ends too, once the poll thread
+            // can no longer arm it.
+            EndTimer();
+
             // The handle is closed only after the poll thread has stopped, so no read runs on a
             // closed handle.
             MXIO_CS.MXEIO_Disconnect(hConnection[0]);
@@ -298,8 +305,8 @@ namespace DataManMoxa
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://" + ipAddress + "/cgi/network_adapter");
             request.Method = "GET";
 
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
             var html = sr.ReadToEnd();
             sr.Close();
             response.Close();
@@ -414,7 +421,18 @@ namespace DataManMoxa
         	int ret = MXIO_CS.MXEIO_Connect(Encoding.UTF8.GetBytes(ipAddress), (ushort)port, 2000, hConnection);
             if (ret == (int)MOXA_ERR_CODE.MX_OK)
             {
-            	SetDeviceInfo(ipAddress, port);
+            	try
+            	{
+            		SetDeviceInfo(ipAddress, port);
+            	}
+            	catch (Exception e) when (e is WebException || e is IOException)
+            	{
+            		// The adapter's page could not be read: this try fails like a network error,
+            		// its handle is closed and the timer tries again in 5 s.
+            		MXIO_CS.MXEIO_Disconnect(hConnection[0]);
+            		connectTimer?.Change(5000, 0);
+            		return;
+            	}
             	DeviceEventArgs command = new DeviceEventArgs();
             	command.Command = (int)REQ_COMMAND_CODE.CONNECT;
             	// On reconnect an Event, not a Response, is raised with CONNECT, which lets
@@ -422,8 +440,9 @@ namespace DataManMoxa
             	Event(connectionID, command);
             	
             	// A due time of -1 stops further callbacks but keeps the timer object, so
-            	// StartTimer will not make a new one until EndTimer disposes it.
-            	connectTimer.Change(-1, 0);
+            	// StartTimer will not make a new one until EndTimer disposes it; a listener's
+            	// GetObject may have done so already.
+            	connectTimer?.Change(-1, 0);
             	
             } else {
                 Trace.WriteLine("[MOXA_SP - Connection Timer] Network Error");
@@ -454,8 +473,11 @@ namespace DataManMoxa
         		// capped at 5 s so Dispose cannot hang forever.
         		connectTimer.Dispose(autoEvent);
         		connectTimer = null;
-        		autoEvent.WaitOne(5000, false);
-        		autoEvent.Close();
+        		// A callback still running after the wait signals the event later, so it is closed
+        		// only once signalled.
+        		if (autoEvent.WaitOne(5000, false)) {
+        			autoEvent.Close();
+        		}
         		autoEvent = null;
         	}
         }

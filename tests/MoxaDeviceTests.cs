@@ -138,9 +138,20 @@ namespace DataManMoxa.Tests
             adapter.Stop();
             Next("Event", REQ_COMMAND_CODE.DISCONNECT);
 
-            adapter.Start();
+            // A try that reaches the device but not its page fails, and the next one connects.
+            adapter.Listen(502);
+            Thread.Sleep(7000);
+            Assert.Empty(seen);
+            // A listener may resume monitoring from within the CONNECT event.
+            device.Event += (id, e) =>
+            {
+                if (e.Command == (uint)REQ_COMMAND_CODE.CONNECT)
+                {
+                    device.GetObject();
+                }
+            };
+            adapter.Listen(80);
             Next("Event", REQ_COMMAND_CODE.CONNECT);
-            device.GetObject();
             adapter.inputWords[1] = 0x0001;
             Assert.Equal(0, ((AlarmStatus)Next("Event", REQ_COMMAND_CODE.ALARM_STATUS).Data).Channel);
         }
@@ -154,10 +165,16 @@ namespace DataManMoxa.Tests
             Next("Event", REQ_COMMAND_CODE.ALARM_STATUS);
 
             device.Disconnect();
+
+            // Disconnect also ends the reconnect that a failed connect armed.
+            adapter.Stop();
+            device.Connect("NA-4010", "127.0.0.16", 502, "admin", "", 1);
+            device.Disconnect();
+            adapter.Start();
             while (seen.TryTake(out _))
             {
             }
-            Thread.Sleep(500);
+            Thread.Sleep(6000);
             Assert.Empty(seen);
         }
     }

@@ -58,7 +58,8 @@ namespace DeviceStandIn
             }
         }
 
-        void Listen(int listenPort)
+        // Start listens on both ports; a test can open one alone.
+        public void Listen(int listenPort)
         {
             TcpListener listener = new TcpListener(IPAddress.Parse(ipAddress), listenPort);
             listener.Start();
