@@ -118,12 +118,11 @@ namespace DataManMoxa
                             ret = MXIO_CS.DI_Reads(hConnection[0], (byte)(k + 1), (int)MODULE_CHANNEL.DI_FIRST, CHANNEL_COUNT, readValueArray);
                             if (ret == (int)MOXA_ERR_CODE.MX_OK)
                             {
-                                uint shiftNum = 0;
-                                for (var i = 0; i < CHANNEL_COUNT; )
+                                for (var i = 0; i < CHANNEL_COUNT; i++)
                                 {
                                     // Bit i of the packed word is channel i; for example, a value
                                     // of 0x0005 raises alarms on channels 0 and 2.
-                                    if ((readValueArray[0] & (1 << (int)shiftNum)) == 0)
+                                    if ((readValueArray[0] & (1 << i)) == 0)
                                     {
                                         //not action
                                     }
@@ -143,8 +142,6 @@ namespace DataManMoxa
 
                                         Event(connectionID, deviceEvent);
                                     }
-                                    i++;
-                                    shiftNum++;
                                 }
                             }
                         }
@@ -154,10 +151,9 @@ namespace DataManMoxa
                             ret = MXIO_CS.DO_Reads(hConnection[0], (byte)(k + 1), (int)MODULE_CHANNEL.DO_FIRST, CHANNEL_COUNT, readValueArray);
                             if (ret == (int)MOXA_ERR_CODE.MX_OK)
                             {
-                                uint shiftNum = 0;
-                                for (var i = 0; i < CHANNEL_COUNT; )
+                                for (var i = 0; i < CHANNEL_COUNT; i++)
                                 {
-                                    bool alarmStatus = ((readValueArray[0] & (1 << (int)shiftNum)) == 0) ? false : true;
+                                    bool alarmStatus = (readValueArray[0] & (1 << i)) != 0;
 
                                     // Output channels are reported only when they differ from the
                                     // cached state, and the cache is updated after the event so
@@ -178,8 +174,6 @@ namespace DataManMoxa
 
                                         devInfo.moduleList[k].alarmOutArray[i] = alarmStatus;
                                     }
-                                    i++;
-                                    shiftNum++;
                                 }
                             }
                         }
@@ -343,14 +337,11 @@ namespace DataManMoxa
 
                     if (ret == (int)MOXA_ERR_CODE.MX_OK)
                     {
-                        uint shiftNum = 0;
-                        for (var j = 0; j < CHANNEL_COUNT; )
+                        for (var j = 0; j < CHANNEL_COUNT; j++)
                         {
                             // The cached output state is seeded from the device here, so the first
                             // poll reports only changes made after connecting.
-                            devInfo.moduleList[i].alarmOutArray[j] = ((readValueArray[0] & (1 << (int)shiftNum)) == 0) ? false : true;
-                            j++;
-                            shiftNum++;
+                            devInfo.moduleList[i].alarmOutArray[j] = (readValueArray[0] & (1 << j)) != 0;
                         }
                     }
                 }
