@@ -185,9 +185,6 @@ namespace DataManMoxa
 
         public void Connect(string modelName, string ipAddress, int port, string userID, string password, uint bReconnect)
         {
-            // connectModel is split out but not read further in this method.
-            string[] connectModel = modelName.Split('-');
-
             this.ipAddress = ipAddress;
             this.port = port;
             this.userID = userID;
@@ -389,8 +386,6 @@ namespace DataManMoxa
                 // index + 1.
                 int ret = MXIO_CS.DO_Writes(hConnection[0], (byte)targetModuleInfo.moduleSequence, (int)MODULE_CHANNEL.DO_FIRST, CHANNEL_COUNT, (uint)hexValue);
 
-                string hexString = String.Format("{0:X}", hexValue);
-
                 if (ret == (int)MOXA_ERR_CODE.MX_OK)
                 {
                     alarmOutControl.ResCode = MOXA_RES_CODE.NOERR;
@@ -469,7 +464,6 @@ namespace DataManMoxa
         		if (autoEvent.WaitOne(5000, false)) {
         			autoEvent.Close();
         		}
-        		autoEvent = null;
         	}
         }
     }
