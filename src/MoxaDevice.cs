@@ -68,20 +68,20 @@ namespace DataManMoxa
 
         private void Thread_ConnectionSensorChecker()
         {
-            byte[] bAlarmStatus;
+            byte[] bConnectionStatus;
             int ret;
 
             DeviceEventArgs deviceEvent;
 
             while (bConnectionSensorThread)
             {
-                bAlarmStatus = new byte[1];
+                bConnectionStatus = new byte[1];
                 // Polls the link with a 100 ms wait; a nonzero status with MX_OK ends the loop,
                 // reports DISCONNECT and hands recovery to the reconnect timer instead of this
                 // thread.
-                ret = MXIO_CS.MXEIO_CheckConnection(hConnection[0], 100, bAlarmStatus);
+                ret = MXIO_CS.MXEIO_CheckConnection(hConnection[0], 100, bConnectionStatus);
 
-                if (bAlarmStatus[0] != 0 && ret == (int)MOXA_ERR_CODE.MX_OK)
+                if (bConnectionStatus[0] != 0 && ret == (int)MOXA_ERR_CODE.MX_OK)
                 {
                     Trace.WriteLine("[MOXA_SP] ReadCoilStatus - AlarmIn Fail");
                     bConnectionSensorThread = false;
@@ -419,11 +419,11 @@ namespace DataManMoxa
             		connectTimer?.Change(5000, 0);
             		return;
             	}
-            	DeviceEventArgs command = new DeviceEventArgs();
-            	command.Command = (int)REQ_COMMAND_CODE.CONNECT;
+            	DeviceEventArgs deviceEvent = new DeviceEventArgs();
+            	deviceEvent.Command = (uint)REQ_COMMAND_CODE.CONNECT;
             	// On reconnect an Event, not a Response, is raised with CONNECT, which lets
             	// listeners call GetObject again.
-            	Event(connectionID, command);
+            	Event(connectionID, deviceEvent);
             	
             	// A due time of -1 stops further callbacks but keeps the timer object, so
             	// StartTimer will not make a new one until EndTimer disposes it; a listener's
